@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using LightGbmMcpServer.Infrastructure;
 
 namespace LightGbmMcpServer.Contracts;
 
@@ -38,26 +39,6 @@ public sealed record RegressionMetrics(
     
     [property: Description("Mean Absolute Percentage Error - average percentage error (excludes zero actuals).")]
     double? Mape);
-
-/// <summary>
-/// Macro averages weight every class equally, whatever its size. For example, recalls of 1.0 and
-/// 0.5 average to 0.75.
-/// </summary>
-public sealed record ClassificationMetrics(
-    [property: Description("Overall accuracy - percentage of correct predictions.")]
-    double Accuracy,
-    
-    [property: Description("Macro-averaged precision across all classes.")]
-    double PrecisionMacro,
-    
-    [property: Description("Macro-averaged recall across all classes.")]
-    double RecallMacro,
-    
-    [property: Description("Macro-averaged F1 score across all classes.")]
-    double F1Macro,
-    
-    [property: Description("Confusion matrix values for binary classification (only for BINARY task type).")]
-    ConfusionMatrix? ConfusionMatrix);
 
 /// <summary>
 /// Precision is TP/(TP+FP), so 8 and 2 give 0.8.

@@ -230,6 +230,18 @@ internal static class DatasetLoader
     }
 
     /// <summary>
+    /// Copies the training scaling for the stored model, so it shares no arrays with the dataset.
+    /// </summary>
+    public static FeatureScalingParameters CloneFeatureScaling(FeatureScalingParameters scaling) =>
+        new((double[])scaling.Means.Clone(), (double[])scaling.StandardDeviations.Clone());
+
+    /// <summary>
+    /// Copies a label map; the copy keeps ignoring case, as the map built at training does.
+    /// </summary>
+    public static Dictionary<string, double> CloneLabelEncoding(IReadOnlyDictionary<string, double> labelEncoding) =>
+        new(labelEncoding, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
     /// Loads features for scoring in the model's feature order, then applies the training scaling
     /// if any. Column matching ignores case.
     /// </summary>
@@ -731,55 +743,31 @@ internal static class DatasetLoader
         CancellationToken cancellationToken)
     {
         using var stream = File.OpenRead(path);
-        using var parquetReader = await Parquet.ParquetReader.CreateAsync(stream, null, true, cancellationToken).ConfigureAwait(false);
+        // Reads every row group at once; each row maps column names to values, and a null cell
+        // has no entry.
+        var parquetData = await Parquet.Serialization.ParquetSerializer.DeserializeUntypedAsync(stream, null, null, cancellationToken).ConfigureAwait(false);
 
         // Get schema
-        var schema = parquetReader.Schema;
+        var schema = parquetData.Schema;
         // Headers come from top-level schema fields, while columns are filled only for DataFields.
         // A nested field would shift later columns out of line with their header positions.
         var headers = schema.Fields.Select(f => f.Name).ToArray();
+        var dataFields = schema.Fields.OfType<Parquet.Schema.DataField>().ToArray();
 
-        // Read all rows - iterate through row groups
         var rows = new List<string[]>();
-
-        for (int groupIndex = 0; groupIndex < parquetReader.RowGroupCount; groupIndex++)
+        foreach (var record in parquetData.Data)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            using var rowGroupReader = parquetReader.OpenRowGroupReader(groupIndex);
-            // The cast assumes each row group has no more than int.MaxValue rows.
-            int rowCount = (int)rowGroupReader.RowCount;
-
-            // Read each column data (only DataFields, not GroupFields)
-            var columnData = new List<object[]>();
-            foreach (var field in schema.Fields)
+            var row = new string[headers.Length];
+            for (int colIndex = 0; colIndex < dataFields.Length; colIndex++)
             {
-                if (field is Parquet.Schema.DataField dataField)
-                {
-                    var dataColumn = await rowGroupReader.ReadColumnAsync(dataField, cancellationToken).ConfigureAwait(false);
-                    var array = dataColumn.Data;
-                    var convertedArray = new object[array.Length];
-                    for (int i = 0; i < array.Length; i++)
-                    {
-                        // Null Parquet values are kept as null and turned into empty strings
-                        // later, which makes feature parsing fail on such a cell.
-                        convertedArray[i] = array.GetValue(i)!;
-                    }
-                    columnData.Add(convertedArray);
-                }
+                // Null Parquet values become empty strings, which makes feature parsing fail on
+                // such a cell.
+                object? value = record.GetValueOrDefault(dataFields[colIndex].Name);
+                row[colIndex] = ConvertParquetValueToString(value);
             }
-
-            // Convert column data to rows
-            for (int rowIndex = 0; rowIndex < rowCount; rowIndex++)
-            {
-                var row = new string[headers.Length];
-                for (int colIndex = 0; colIndex < columnData.Count; colIndex++)
-                {
-                    object? value = columnData[colIndex][rowIndex];
-                    row[colIndex] = ConvertParquetValueToString(value);
-                }
-                rows.Add(row);
-            }
+            rows.Add(row);
         }
 
         return (headers, rows);

@@ -26,3 +26,8 @@ internal sealed record LoadedDataset(
     IReadOnlyList<int>? GroupAssignments,
     IReadOnlyList<double>? TimeValues,
     IReadOnlyList<string>? ClassLabels);
+
+/// <summary>
+/// Per-feature training means and standard deviations, reused unchanged at prediction time.
+/// </summary>
+public sealed record FeatureScalingParameters(double[] Means, double[] StandardDeviations);

@@ -35,9 +35,7 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
         _logger.LogInformation("LightGBM bridge initialized with ABI {AbiStamp} ({BridgeInfo}).",
             abiStamp, NativeLibraryLoader.BridgeBuildInfo);
 
-        _modelRoot = string.IsNullOrWhiteSpace(_options.ModelRootDirectory)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "LightGbmMcpServer", "native-models")
-            : _options.ModelRootDirectory;
+        _modelRoot = registry.RootDirectory;
         Directory.CreateDirectory(_modelRoot);
     }
 
@@ -112,14 +110,14 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                 ThrowIfNativeFailed(status, errorPtr, "LightGBM training failed");
 
                 var predictions = CopyPredictions(trainResult.Predictions, trainResult.PredictionLength);
-                var metrics = BuildTrainingMetrics(dataset.TaskType, dataset, predictions, trainResult.NumClasses, out var probabilityOutputs);
+                var metrics = BuildTrainingMetrics(request.TaskType, dataset, predictions, trainResult.NumClasses, out var probabilityOutputs);
 
                 stopwatch.Stop();
 
                 var info = new ModelInfo(
                     modelId,
-                    dataset.TaskType,
-                    dataset.TargetColumnName,
+                    request.TaskType,
+                    request.TargetColumn,
                     dataset.FeatureColumns,
                     DateTimeOffset.UtcNow,
                     metrics,
@@ -155,17 +153,20 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                     trainingLogEntries.Add($"Training metrics computed: {string.Join(", ", metrics.Keys)}");
                 }
 
+                _logger.LogInformation("[{ModelId}] {TrainingLog}", modelId, string.Join(" ", trainingLogEntries));
+
                 return new TrainingResult(
                     modelId,
-                    dataset.Features.Count,
-                    dataset.Features[0].Length,
-                    iterations,
-                    dataset.FeatureColumns,
-                    dataset.TaskType,
-                    dataset.TargetColumnName,
+                    request.TaskType,
                     metrics,
-                    stopwatch.Elapsed,
-                    trainingLogEntries
+                    info.CreatedAt,
+                    request.TargetColumn,
+                    dataset.FeatureColumns,
+                    dataset.ClassLabels,
+                    stopwatch.Elapsed.TotalSeconds,
+                    stopwatch.Elapsed.ToString(@"hh\:mm\:ss\.fff", CultureInfo.InvariantCulture),
+                    _threadCount,
+                    trainResult.BestIteration > 0 ? trainResult.BestIteration : null
                 );
             }
             finally
@@ -542,10 +543,10 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                         threshold: 0.5);
 
                     return new EvaluationMetrics(
-                        rmse: 0,
-                        mae: 0,
-                        r2: result.Accuracy,
-                        mape: null);
+                        Rmse: 0,
+                        Mae: 0,
+                        R2: result.Accuracy,
+                        Mape: null);
                 }
 
             case LightGbmTaskType.MultiClassClassification:
@@ -563,10 +564,10 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                     var accuracy = (double)correctPredictions / predictions.Count;
                     
                     return new EvaluationMetrics(
-                        rmse: 0,
-                        mae: 0,
-                        r2: accuracy,
-                        mape: null);
+                        Rmse: 0,
+                        Mae: 0,
+                        R2: accuracy,
+                        Mape: null);
                 }
 
             default:
@@ -599,10 +600,10 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                     var mape = LightGbmMetrics.ComputeMape(actualValues, predictions.ToArray());
 
                     var regressionMetrics = new EvaluationMetrics(
-                        rmse: metrics["rmse"],
-                        mae: metrics["mae"],
-                        r2: metrics["r2"],
-                        mape: mape);
+                        Rmse: metrics["rmse"],
+                        Mae: metrics["mae"],
+                        R2: metrics["r2"],
+                        Mape: mape);
 
                     return new CombinedEvaluationMetrics(regressionMetrics, null, taskType.ToString());
                 }
@@ -615,18 +616,18 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                         classificationThreshold);
 
                     var classificationMetrics = new ClassificationEvaluationMetrics(
-                        aucRoc: result.AucRoc,
-                        aucPr: result.AucPr,
-                        accuracy: result.Accuracy,
-                        precision: result.Precision,
-                        recall: result.Recall,
-                        f1Score: result.F1Score,
-                        logLoss: result.LogLoss,
-                        optimalThreshold: result.OptimalThreshold,
-                        truePositives: result.TruePositives,
-                        falsePositives: result.FalsePositives,
-                        trueNegatives: result.TrueNegatives,
-                        falseNegatives: result.FalseNegatives);
+                        AucRoc: result.AucRoc,
+                        AucPr: result.AucPr,
+                        Accuracy: result.Accuracy,
+                        Precision: result.Precision,
+                        Recall: result.Recall,
+                        F1Score: result.F1Score,
+                        LogLoss: result.LogLoss,
+                        OptimalThreshold: result.OptimalThreshold,
+                        TruePositives: result.TruePositives,
+                        FalsePositives: result.FalsePositives,
+                        TrueNegatives: result.TrueNegatives,
+                        FalseNegatives: result.FalseNegatives);
 
                     return new CombinedEvaluationMetrics(null, classificationMetrics, taskType.ToString());
                 }
@@ -645,10 +646,10 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                     var accuracy = (double)correctPredictions / predictions.Count;
 
                     var multiClassMetrics = new EvaluationMetrics(
-                        rmse: 0,
-                        mae: 0,
-                        r2: accuracy,
-                        mape: null);
+                        Rmse: 0,
+                        Mae: 0,
+                        R2: accuracy,
+                        Mape: null);
 
                     return new CombinedEvaluationMetrics(multiClassMetrics, null, taskType.ToString());
                 }

@@ -125,7 +125,7 @@ public sealed class GroupedLightGbmTools
         // MultiClass defaults to false, so a classification request without the flag always trains
         // a binary model.
         LightGbmTaskType taskType = input.MultiClass
-            ? LightGbmTaskType.MultiClassification
+            ? LightGbmTaskType.MultiClassClassification
             : LightGbmTaskType.BinaryClassification;
 
         var request = new TrainingRequest(

@@ -18,4 +18,5 @@ public sealed record TrainingRequest(
     IReadOnlyList<string>? CategoricalFeatures = null,
     bool NormalizeFeatures = false,
     char Delimiter = ',',
-    bool HasHeader = true);
+    bool HasHeader = true,
+    string? ModelName = null);
