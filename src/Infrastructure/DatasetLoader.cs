@@ -114,6 +114,7 @@ internal static class DatasetLoader
         Dictionary<double, string>? labelDecoding = labelEncoding is null ? null : new Dictionary<double, string>();
         List<string>? classLabels = labelEncoding is null ? null : new List<string>();
         List<int>? groupIds = groupIndex >= 0 ? new List<int>() : null;
+        var groupTokenIds = new Dictionary<string, int>();
         List<double>? times = timeIndex >= 0 ? new List<double>() : null;
 
         for (int lineNumber = offset; lineNumber < lines.Length; lineNumber++)
@@ -184,11 +185,9 @@ internal static class DatasetLoader
                 string groupToken = parts[groupIndex];
                 if (!int.TryParse(groupToken, NumberStyles.Integer, CultureInfo.InvariantCulture, out int groupId))
                 {
-                    // A group token that is not an integer reuses the previous row's group id, so
-                    // consecutive non-numeric rows join the group before them. Only when it is the
-                    // first row does the id come from the absolute value of the token's string
-                    // hash instead.
-                    groupId = groupIds.Count > 0 ? groupIds[^1] : Math.Abs(groupToken.GetHashCode());
+                    // A group token that is not an integer gets an id of its own for each distinct
+                    // token (negative, in first-seen order), so q1, q1, q2, q2 form two groups.
+                    groupId = groupTokenIds.TryGetValue(groupToken, out int knownId) ? knownId : groupTokenIds[groupToken] = -1 - groupTokenIds.Count;
                 }
 
                 groupIds.Add(groupId);
@@ -858,6 +857,7 @@ internal static class DatasetLoader
         Dictionary<double, string>? labelDecoding = labelEncoding is null ? null : new Dictionary<double, string>();
         List<string>? classLabels = labelEncoding is null ? null : new List<string>();
         List<int>? groupIds = groupIndex >= 0 ? new List<int>() : null;
+        var groupTokenIds = new Dictionary<string, int>();
         List<double>? times = timeIndex >= 0 ? new List<double>() : null;
 
         for (int rowIndex = 0; rowIndex < dataRows.Count; rowIndex++)
@@ -911,11 +911,9 @@ internal static class DatasetLoader
                 string groupToken = parts[groupIndex];
                 if (!int.TryParse(groupToken, NumberStyles.Integer, CultureInfo.InvariantCulture, out int groupId))
                 {
-                    // A group token that is not an integer reuses the previous row's group id, so
-                    // consecutive non-numeric rows join the group before them. Only when it is the
-                    // first row does the id come from the absolute value of the token's string
-                    // hash instead.
-                    groupId = groupIds.Count > 0 ? groupIds[^1] : Math.Abs(groupToken.GetHashCode());
+                    // A group token that is not an integer gets an id of its own for each distinct
+                    // token (negative, in first-seen order), so q1, q1, q2, q2 form two groups.
+                    groupId = groupTokenIds.TryGetValue(groupToken, out int knownId) ? knownId : groupTokenIds[groupToken] = -1 - groupTokenIds.Count;
                 }
 
                 groupIds.Add(groupId);

@@ -82,20 +82,22 @@ internal static class LightGbmMetrics
     {
         var sum = 0.0;
         var count = targets.Count;
+        var counted = 0;
         for (var i = 0; i < count; i++)
         {
             // Targets closer to zero than double.Epsilon are skipped to avoid dividing by zero,
-            // but the sum is still divided by the full count. Skipped rows therefore pull the
-            // result toward zero: targets {0, 2} with predictions {1, 1} give 0.5 / 2 = 0.25.
+            // and the sum is divided by the rows counted: targets {0, 2} with predictions {1, 1}
+            // give 0.5 / 1 = 0.5.
             if (Math.Abs(targets[i]) < double.Epsilon)
             {
                 continue;
             }
 
             sum += Math.Abs((targets[i] - predictions[i]) / targets[i]);
+            counted++;
         }
 
-        return count == 0 ? 0d : sum / count;
+        return counted == 0 ? 0d : sum / counted;
     }
 
     /// <summary>

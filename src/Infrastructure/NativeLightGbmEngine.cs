@@ -137,7 +137,8 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                         ["parameters"] = parametersString
                     },
                     FeatureScaling = featureScalingSnapshot,
-                    LabelEncoding = labelEncodingSnapshot
+                    LabelEncoding = labelEncodingSnapshot,
+                    TaskMetadata = LightGbmModelUtilities.BuildTaskMetadata(request, dataset)
                 };
 
                 await _registry.SaveAsync(new StoredModelRecord(info, parameters), cancellationToken).ConfigureAwait(false);
@@ -297,7 +298,8 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                 registryRecord.Info.TaskType,
                 predictions,
                 actualValues,
-                registryRecord.Info.ClassLabels);
+                registryRecord.Info.ClassLabels,
+                request.ClassificationThreshold);
         }
 
         string? outputFile = null;
@@ -461,9 +463,9 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
             gainByIndex[featureIdx] = gainVal;
         }
 
-        // Fall back to split counts parsed from tree structures when the importance section
-        // is absent.
-        if (gainByIndex.Count == 0)
+        // Split counts are parsed from tree structures when they are asked for, and as a fall
+        // back when the importance section is absent.
+        if (gainByIndex.Count == 0 || !importanceType.Equals("gain", StringComparison.OrdinalIgnoreCase))
         {
             foreach (var rawLine in lines)
             {
@@ -953,6 +955,11 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
         else if (parameters.TryGetValue("early_stopping_rounds", out var earlyStoppingRoundsString) && int.TryParse(earlyStoppingRoundsString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var earlyStoppingRoundsValue))
         {
             earlyStopping = earlyStoppingRoundsValue;
+        }
+
+        if (_options.RandomSeed is { } seed && !parameters.ContainsKey("seed"))
+        {
+            parameters["seed"] = seed.ToString(CultureInfo.InvariantCulture);
         }
 
         if (_threadCount > 0)

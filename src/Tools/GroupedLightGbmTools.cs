@@ -293,7 +293,8 @@ public sealed class GroupedLightGbmTools
             input.HasHeader,
             input.OutputPath,
             input.TargetColumn,
-            input.IncludeResiduals);
+            input.IncludeResiduals,
+            input.ClassificationThreshold);
 
         var result = await _engine.PredictAsync(request, cancellationToken).ConfigureAwait(false);
 

@@ -11,5 +11,6 @@ namespace LightGbmMcpServer.Infrastructure.Models
       bool HasHeader = true,
       string? OutputPath = null,
       string? TargetColumn = null,
-      bool IncludeResiduals = false);
+      bool IncludeResiduals = false,
+      double ClassificationThreshold = 0.5);
 }
