@@ -235,8 +235,7 @@ internal static class LightGbmMetrics
         int totalNegatives)
     {
         // Sorting by descending score walks the curve from the strictest cut-off to the loosest.
-        // Rows with tied scores are stepped through one at a time, so the area can depend on their
-        // input order.
+        // Rows with tied scores form one step, so constant scores give 0.5 whatever their order.
         var predictions = probabilities.Select((score, index) => (Score: score, Actual: targets[index] > 0.5 ? 1 : 0))
             .OrderByDescending(x => x.Score)
             .ToList();
@@ -247,8 +246,9 @@ internal static class LightGbmMetrics
         var prevTPR = 0.0;
         var prevFPR = 0.0;
 
-        foreach (var pred in predictions)
+        for (var i = 0; i < predictions.Count; i++)
         {
+            var pred = predictions[i];
             if (pred.Actual == 1)
             {
                 currentTP++;
@@ -256,6 +256,11 @@ internal static class LightGbmMetrics
             else
             {
                 currentFP++;
+            }
+
+            if (i + 1 < predictions.Count && predictions[i + 1].Score.Equals(pred.Score))
+            {
+                continue;
             }
 
             var tpr = (double)currentTP / totalPositives;
@@ -290,8 +295,9 @@ internal static class LightGbmMetrics
         // averaged with 1.
         var prevPrecision = 1.0;
 
-        foreach (var pred in predictions)
+        for (var i = 0; i < predictions.Count; i++)
         {
+            var pred = predictions[i];
             if (pred.Actual == 1)
             {
                 currentTP++;
@@ -299,6 +305,11 @@ internal static class LightGbmMetrics
             else
             {
                 currentFP++;
+            }
+
+            if (i + 1 < predictions.Count && predictions[i + 1].Score.Equals(pred.Score))
+            {
+                continue;
             }
 
             var recall = (double)currentTP / totalPositives;

@@ -20,6 +20,11 @@ public class MetricsTests
         Assert.Equal(0.11, result.OptimalThreshold, 9);
         Assert.Equal((1, 0, 2, 1), (result.TruePositives, result.FalsePositives, result.TrueNegatives, result.FalseNegatives));
         Assert.Equal(0.75, result.Accuracy, 9);
+
+        // Tied scores form one step whatever the rows' order: constant scores give an AUC of 0.5.
+        var tied = LightGbmMetrics.ComputeBinaryClassificationMetrics([0, 1, 0, 1], [0.5, 0.5, 0.5, 0.5], threshold: 0.5);
+        Assert.Equal(0.5, tied.AucRoc, 9);
+        Assert.Equal((1 + 0.5) / 2, tied.AucPr, 9);
     }
 
     [Fact]
