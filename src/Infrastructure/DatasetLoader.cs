@@ -141,10 +141,9 @@ internal static class DatasetLoader
             for (int i = 0; i < featureIndices.Length; i++)
             {
                 string token = parts[featureIndices[i]];
-                // Parsing uses the invariant culture with thousands separators allowed, so
-                // "1,234.5" reads as 1234.5. A comma used as the decimal mark is not read as one,
-                // which matters when the delimiter is ';'.
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
+                // Parsing uses the invariant culture without thousands separators, so a comma used
+                // as the decimal mark (with the delimiter ';') fails here instead of "1,5" reading as 15.
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     throw new InvalidOperationException($"Unable to parse feature '{featureColumns[i]}' value '{token}' as a number.");
                 }
@@ -157,7 +156,7 @@ internal static class DatasetLoader
             string targetToken = parts[targetIndex];
             if (labelEncoding is null)
             {
-                if (!double.TryParse(targetToken, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double numericLabel))
+                if (!double.TryParse(targetToken, NumberStyles.Float, CultureInfo.InvariantCulture, out double numericLabel))
                 {
                     throw new InvalidOperationException($"Unable to parse target value '{targetToken}' as a number.");
                 }
@@ -319,7 +318,7 @@ internal static class DatasetLoader
             for (int i = 0; i < featureIndices.Length; i++)
             {
                 string token = parts[featureIndices[i]];
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     throw new InvalidOperationException($"Unable to parse feature '{featureColumns[i]}' value '{token}' as a number in prediction dataset.");
                 }
@@ -430,7 +429,7 @@ internal static class DatasetLoader
             for (int i = 0; i < featureIndices.Length; i++)
             {
                 string token = parts[featureIndices[i]];
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     throw new InvalidOperationException($"Unable to parse feature '{featureColumns[i]}' value '{token}' as a number in prediction dataset.");
                 }
@@ -461,7 +460,7 @@ internal static class DatasetLoader
                 }
                 else
                 {
-                    if (!double.TryParse(targetToken, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double numericLabel))
+                    if (!double.TryParse(targetToken, NumberStyles.Float, CultureInfo.InvariantCulture, out double numericLabel))
                     {
                         throw new InvalidOperationException($"Unable to parse target value '{targetToken}' as a number.");
                     }
@@ -527,9 +526,8 @@ internal static class DatasetLoader
             string candidateHeader = headers[i];
             bool isNumeric = true;
 
-            // Every data row is scanned here, unlike the Parquet path that samples 100 rows. A
-            // single blank or non-numeric token anywhere drops the whole column from automatic
-            // selection.
+            // Every data row is scanned here, as in the Parquet path. A single blank or non-numeric
+            // token anywhere drops the whole column from automatic selection.
             foreach (var dataLine in dataRows)
             {
                 if (string.IsNullOrWhiteSpace(dataLine))
@@ -547,7 +545,7 @@ internal static class DatasetLoader
                 }
 
                 string token = parts[i];
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _))
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 {
                     isNumeric = false;
                     break;
@@ -748,10 +746,10 @@ internal static class DatasetLoader
 
         // Get schema
         var schema = parquetData.Schema;
-        // Headers come from top-level schema fields, while columns are filled only for DataFields.
-        // A nested field would shift later columns out of line with their header positions.
-        var headers = schema.Fields.Select(f => f.Name).ToArray();
+        // Headers and columns both come from the top-level DataFields, so a nested field is left
+        // out and does not shift later columns out of line with their header positions.
         var dataFields = schema.Fields.OfType<Parquet.Schema.DataField>().ToArray();
+        var headers = dataFields.Select(f => f.Name).ToArray();
 
         var rows = new List<string[]>();
         foreach (var record in parquetData.Data)
@@ -1130,8 +1128,8 @@ internal static class DatasetLoader
             string candidateHeader = headers[i];
             bool isNumeric = true;
 
-            // Check first 100 rows to determine if column is numeric
-            foreach (var parts in dataRows.Take(100))
+            // Every row is checked to determine if column is numeric, as in the delimited path
+            foreach (var parts in dataRows)
             {
                 if (parts.Length <= i)
                 {
@@ -1140,10 +1138,9 @@ internal static class DatasetLoader
                 }
 
                 string token = parts[i];
-                // Empty tokens count as numeric here because Parquet nulls become empty strings. A
-                // column chosen this way can still fail in the main load, where double.TryParse
-                // rejects an empty token.
-                if (!string.IsNullOrEmpty(token) && !double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _))
+                // Parquet nulls become empty strings, which the main load rejects, so a column with
+                // a null is not numeric here.
+                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _))
                 {
                     isNumeric = false;
                     break;

@@ -155,6 +155,12 @@ public class TrainingTests
         Assert.Contains("iterations=30", predicted.Summary);
         Assert.Contains("learning_rate=0.3", predicted.Summary);
         Assert.Contains("categorical_feature=1", predicted.Summary);
+
+        // With ';' as delimiter, a comma as the decimal mark is refused, not read as "1,5" = 15.
+        var commaDecimal = workspace.Write("comma.txt", ["a;y", "1,5;2", "2,5;3"]);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            Train(tools, "regression", new { datasetPath = commaDecimal, targetColumn = "y", featureColumns = new[] { "a" }, delimiter = ';' }));
+        Assert.Equal("Unable to parse feature 'a' value '1,5' as a number.", error.Message);
     }
 
     [Fact]
