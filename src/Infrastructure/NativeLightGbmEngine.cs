@@ -992,7 +992,7 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                 parameters["categorical_feature"] = string.Join(",", categoricalIndices);
                 _logger.LogInformation(
                     "Categorical features enabled for columns: {CategoricalColumns} (indices: {Indices})",
-                    string.Join(", ", request.CategoricalFeatures.Where((_, i) => i < categoricalIndices.Count)),
+                    string.Join(", ", categoricalIndices.Select(i => dataset.FeatureColumns[i])),
                     string.Join(", ", categoricalIndices));
             }
         }
