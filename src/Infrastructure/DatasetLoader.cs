@@ -868,7 +868,7 @@ internal static class DatasetLoader
             for (int i = 0; i < featureIndices.Length; i++)
             {
                 string token = parts[featureIndices[i]];
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     throw new InvalidOperationException($"Unable to parse feature '{featureColumns[i]}' value '{token}' as a number in Parquet row {rowIndex + 1}.");
                 }
@@ -881,7 +881,7 @@ internal static class DatasetLoader
             string targetToken = parts[targetIndex];
             if (labelEncoding is null)
             {
-                if (!double.TryParse(targetToken, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double numericLabel))
+                if (!double.TryParse(targetToken, NumberStyles.Float, CultureInfo.InvariantCulture, out double numericLabel))
                 {
                     throw new InvalidOperationException($"Unable to parse target value '{targetToken}' as a number in Parquet row {rowIndex + 1}.");
                 }
@@ -987,7 +987,7 @@ internal static class DatasetLoader
             for (int i = 0; i < featureIndices.Length; i++)
             {
                 string token = parts[featureIndices[i]];
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     throw new InvalidOperationException($"Unable to parse feature '{featureColumns[i]}' value '{token}' as a number in Parquet prediction row {rowIndex + 1}.");
                 }
@@ -1055,7 +1055,7 @@ internal static class DatasetLoader
             for (int i = 0; i < featureIndices.Length; i++)
             {
                 string token = parts[featureIndices[i]];
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     throw new InvalidOperationException($"Unable to parse feature '{featureColumns[i]}' value '{token}' as a number in Parquet prediction row {rowIndex + 1}.");
                 }
@@ -1083,7 +1083,7 @@ internal static class DatasetLoader
                 }
                 else
                 {
-                    if (!double.TryParse(targetToken, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double numericLabel))
+                    if (!double.TryParse(targetToken, NumberStyles.Float, CultureInfo.InvariantCulture, out double numericLabel))
                     {
                         throw new InvalidOperationException($"Unable to parse target value '{targetToken}' as a number in Parquet row {rowIndex + 1}.");
                     }
@@ -1140,7 +1140,7 @@ internal static class DatasetLoader
                 string token = parts[i];
                 // Parquet nulls become empty strings, which the main load rejects, so a column with
                 // a null is not numeric here.
-                if (!double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _))
+                if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 {
                     isNumeric = false;
                     break;

@@ -187,6 +187,18 @@ public class TrainingTests
         var predicted = await Predict<PredictResponse>(tools, "predict", new { modelId = trained.ModelId, inputPath = path, targetColumn = "y" });
         Assert.Equal(100, predicted.Predictions.Count);
         Assert.True(predicted.RegressionMetrics!.R2 > 0.9);
+
+        // A text cell with a comma as the decimal mark is refused, as in a delimited file, not read as "1,5" = 15.
+        var commaPath = Path.Combine(workspace.Root, "comma.parquet");
+        await using (var stream = File.Create(commaPath))
+        {
+            IDictionary<string, object?> row = new Dictionary<string, object?> { ["a"] = "1,5", ["y"] = 2.0 };
+            await ParquetSerializer.SerializeUntypedAsync([row], new ParquetSchema(new DataField<string>("a"), new DataField<double>("y")), stream);
+        }
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            Train(tools, "regression", new { datasetPath = commaPath, targetColumn = "y", featureColumns = new[] { "a" } }));
+        Assert.Equal("Unable to parse feature 'a' value '1,5' as a number in Parquet row 1.", error.Message);
     }
 
     [Fact]
