@@ -1,10 +1,7 @@
 using System.Globalization;
-using System.Collections.Generic;
-using System.Linq;
 using LightGbmMcpServer.Infrastructure.Models;
-using Parquet;
 using Parquet.Schema;
-using Parquet.Data;
+using Parquet.Serialization;
 
 namespace LightGbmMcpServer.Infrastructure;
 
@@ -742,13 +739,13 @@ internal static class DatasetLoader
         using var stream = File.OpenRead(path);
         // Reads every row group at once; each row maps column names to values, and a null cell
         // has no entry.
-        var parquetData = await Parquet.Serialization.ParquetSerializer.DeserializeUntypedAsync(stream, null, null, cancellationToken).ConfigureAwait(false);
+        var parquetData = await ParquetSerializer.DeserializeUntypedAsync(stream, null, null, cancellationToken).ConfigureAwait(false);
 
         // Get schema
         var schema = parquetData.Schema;
         // Headers and columns both come from the top-level DataFields, so a nested field is left
         // out and does not shift later columns out of line with their header positions.
-        var dataFields = schema.Fields.OfType<Parquet.Schema.DataField>().ToArray();
+        var dataFields = schema.Fields.OfType<DataField>().ToArray();
         var headers = dataFields.Select(f => f.Name).ToArray();
 
         var rows = new List<string[]>();

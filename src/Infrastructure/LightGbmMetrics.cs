@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using LightGbmMcpServer.Infrastructure.Models;
-
 namespace LightGbmMcpServer.Infrastructure;
 
 internal static class LightGbmMetrics

@@ -1,6 +1,3 @@
-using System.Runtime.CompilerServices;
-using Microsoft.Extensions.Logging;
-
 namespace LightGbmMcpServer.Infrastructure;
 
 /// <summary>

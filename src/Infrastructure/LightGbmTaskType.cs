@@ -1,6 +1,3 @@
-using System.Text.Json.Serialization;
-using ModelContextProtocol.Server;
-
 namespace LightGbmMcpServer.Infrastructure;
 
 /// <summary>

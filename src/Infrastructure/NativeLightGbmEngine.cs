@@ -1265,7 +1265,7 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
                 record.Parameters.TrainingParameters,
                 DateTimeOffset.UtcNow);
 
-            var json = System.Text.Json.JsonSerializer.Serialize(metadata, new JsonSerializerOptions { WriteIndented = true });
+            var json = JsonSerializer.Serialize(metadata, new JsonSerializerOptions { WriteIndented = true });
             await File.WriteAllTextAsync(metadataPath, json, cancellationToken).ConfigureAwait(false);
         }
 

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using ModelContextProtocol.Server;
 
 namespace LightGbmMcpServer.Tools;
 

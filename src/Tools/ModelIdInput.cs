@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using LightGbmMcpServer;
-using ModelContextProtocol.Server;
 
 namespace LightGbmMcpServer.Tools
 {

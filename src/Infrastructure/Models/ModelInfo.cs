@@ -1,5 +1,3 @@
-using LightGbmMcpServer.Contracts;
-
 namespace LightGbmMcpServer.Infrastructure.Models;
 
 /// <summary>

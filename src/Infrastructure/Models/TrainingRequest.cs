@@ -1,5 +1,3 @@
-using LightGbmMcpServer.Infrastructure;
-
 namespace LightGbmMcpServer.Infrastructure.Models;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using LightGbmMcpServer.Infrastructure;
-
 namespace LightGbmMcpServer.Infrastructure.Models
 {
   /// <summary>
@@ -10,9 +7,9 @@ namespace LightGbmMcpServer.Infrastructure.Models
       string ModelId,
       LightGbmTaskType TaskType,
       IReadOnlyDictionary<string, double> Metrics,
-      System.DateTimeOffset CreatedAt,
+      DateTimeOffset CreatedAt,
       string TargetColumn,
-      System.Collections.Generic.IReadOnlyList<string> FeatureColumns,
+      IReadOnlyList<string> FeatureColumns,
       IReadOnlyList<string>? ClassLabels = null,
       double ElapsedSeconds = 0,
       string? ElapsedFormatted = null,
