@@ -191,9 +191,7 @@ internal static class DatasetLoader
 
             if (times is not null)
             {
-                string timeToken = parts[timeIndex];
-                double timeValue = ParseTimeValue(timeToken);
-                times.Add(timeValue);
+                times.Add(ParseTimeValue(parts[timeIndex]));
             }
         }
 
@@ -520,7 +518,6 @@ internal static class DatasetLoader
                 continue;
             }
 
-            string candidateHeader = headers[i];
             bool isNumeric = true;
 
             // Every data row is scanned here, as in the Parquet path. A single blank or non-numeric
@@ -551,7 +548,7 @@ internal static class DatasetLoader
 
             if (isNumeric)
             {
-                columns.Add(candidateHeader);
+                columns.Add(headers[i]);
             }
         }
 
@@ -916,9 +913,7 @@ internal static class DatasetLoader
 
             if (times is not null)
             {
-                string timeToken = parts[timeIndex];
-                double timeValue = ParseTimeValue(timeToken);
-                times.Add(timeValue);
+                times.Add(ParseTimeValue(parts[timeIndex]));
             }
         }
 
@@ -1122,7 +1117,6 @@ internal static class DatasetLoader
                 continue;
             }
 
-            string candidateHeader = headers[i];
             bool isNumeric = true;
 
             // Every row is checked to determine if column is numeric, as in the delimited path
@@ -1146,7 +1140,7 @@ internal static class DatasetLoader
 
             if (isNumeric)
             {
-                columns.Add(candidateHeader);
+                columns.Add(headers[i]);
             }
         }
 

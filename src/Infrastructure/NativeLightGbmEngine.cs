@@ -349,8 +349,7 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
 
         var modelContent = await File.ReadAllTextAsync(record.Parameters.NativeModelPath, cancellationToken).ConfigureAwait(false);
 
-        var featureNames = record.Info.FeatureColumns;
-        var importance = ParseFeatureImportance(modelContent, featureNames, importanceType);
+        var importance = ParseFeatureImportance(modelContent, record.Info.FeatureColumns, importanceType);
 
         string? outputFile = null;
         if (!string.IsNullOrWhiteSpace(outputPath))
@@ -823,8 +822,7 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
             return _options.NumberOfThreads.Value;
         }
 
-        var cpuCount = Environment.ProcessorCount;
-        return Math.Max(1, cpuCount - 1);
+        return Math.Max(1, Environment.ProcessorCount - 1);
     }
 
     private static double[] FlattenFeatures(IReadOnlyList<double[]> rows)
@@ -1244,15 +1242,13 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
 
         Directory.CreateDirectory(outputPath);
         
-        var exportedModelFileName = $"{modelId}_model.txt";
-        var exportedModelPath = Path.Combine(outputPath, exportedModelFileName);
+        var exportedModelPath = Path.Combine(outputPath, $"{modelId}_model.txt");
         File.Copy(record.Parameters.NativeModelPath, exportedModelPath, overwrite: true);
 
         string? metadataPath = null;
         if (includeMetadata)
         {
-            var metadataFileName = $"{modelId}_metadata.json";
-            metadataPath = Path.Combine(outputPath, metadataFileName);
+            metadataPath = Path.Combine(outputPath, $"{modelId}_metadata.json");
 
             var metadata = new ExportedModelMetadata(
                 record.Info.ModelId,
@@ -1364,8 +1360,7 @@ public sealed class NativeLightGbmEngine : ILightGbmEngine
         {
             if (line.StartsWith("feature_names=", StringComparison.OrdinalIgnoreCase))
             {
-                var featureNamesLine = line.Substring("feature_names=".Length).Trim();
-                return featureNamesLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                return line.Substring("feature_names=".Length).Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             }
         }
 
